@@ -3,7 +3,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Text;
 
-namespace SPARKPCSoftLoader
+namespace SPARKCommand
 {
     /// <summary>
     /// Builds the framed serial commands for the instrument and checks their answers, keeping the

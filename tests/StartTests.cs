@@ -1,0 +1,46 @@
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace LoaderTests
+{
+    public class StartTests
+    {
+        const string SubKeyUpgradeFile = "Software\\GARVIRO\\PM700";
+
+        [Fact]
+        public void StartShowsTheVersionAndRestoresTheFileAndPort()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SubKeyUpgradeFile))
+            {
+                key.SetValue("path", "/tmp/firmware/");
+                key.SetValue("name", "pm700.bin");
+                key.SetValue("port", "COM2");
+            }
+
+            using (Form form = TestLoader.ShowForm())
+            {
+                Assert.Matches(new Regex(@"^ProMark 700 Loader V\d+\.\d+\.\d+$"), form.Text);
+                Assert.Equal("pm700.bin", TestLoader.Field<Label>(form, "label_upgradeFile").Text);
+                Assert.Equal("COM2", TestLoader.Field<ComboBox>(form, "comboBox_Port").SelectedItem);
+                Assert.NotNull(TestLoader.Field<Label>(form, "label_logo").Image);
+            }
+        }
+
+        [Fact]
+        public void FirstStartCreatesTheKeyWithDefaults()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(SubKeyUpgradeFile, false);
+
+            using (Form form = TestLoader.ShowForm())
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SubKeyUpgradeFile))
+            {
+                Assert.Equal("C:\\", key.GetValue("path"));
+                Assert.Equal("", key.GetValue("name"));
+                Assert.Equal("COM1", key.GetValue("port"));
+                Assert.Equal("COM1", TestLoader.Field<ComboBox>(form, "comboBox_Port").SelectedItem);
+            }
+        }
+    }
+}
