@@ -41,7 +41,10 @@ namespace SPARKUpgradeMSL
             set { totalLineCount = value; }
         }
 
-        private StreamReader mslUpgradeFile;
+        /// <summary>
+        /// The MSL firmware's lines, read whole when programming starts.
+        /// </summary>
+        private string[] mslUpgradeFile;
 
         public void SendAStar(SerialPort port)
         {
@@ -51,11 +54,7 @@ namespace SPARKUpgradeMSL
 
         public void CloseMSLUpgradeFile()
         {
-            if (mslUpgradeFile != null)
-            {
-                mslUpgradeFile.Close();
-                mslUpgradeFile = null;
-            }
+            mslUpgradeFile = null;
         }
 
         /// <summary>
@@ -83,9 +82,7 @@ namespace SPARKUpgradeMSL
             {
                 try
                 {
-                    string fileName = Path.Combine(spark.UpgradeSPARKFilePath, spark.UpgradeSPARKFileName);
-                    totalLineCount = File.ReadAllLines(fileName).Length;
-                    mslUpgradeFile = new StreamReader(fileName);
+                    mslUpgradeFile = File.ReadAllLines(Path.Combine(spark.UpgradeSPARKFilePath, spark.UpgradeSPARKFileName));
                 }
                 catch (Exception ex)
                 {
@@ -94,6 +91,7 @@ namespace SPARKUpgradeMSL
                         log.WriteLine(DateTime.Now.ToLongTimeString() + ": " + ex.Message);
                     return UpgradeState.None;
                 }
+                totalLineCount = mslUpgradeFile.Length;
                 lineCount = 0;
                 spark.UpgradeIsRunning = true;
                 if (log != null)
@@ -120,19 +118,16 @@ namespace SPARKUpgradeMSL
 
         private void SendNextLine(SerialPort port, UpgradeSpark spark, TextWriter log)
         {
-            string line = null;
-            if (mslUpgradeFile != null)
-                line = mslUpgradeFile.ReadLine();
-            if (line == null)
+            if (mslUpgradeFile == null || lineCount >= mslUpgradeFile.Length)
             {
                 spark.UpgradeFailed = true;
                 if (log != null)
                     log.WriteLine(DateTime.Now.ToLongTimeString() + ": MSL file ended before the bootloader's End");
                 return;
             }
-            lineCount++;
             if (port.IsOpen)
-                port.WriteLine(line);
+                port.WriteLine(mslUpgradeFile[lineCount]);
+            lineCount++;
         }
     }
 }
