@@ -1,3 +1,6 @@
+using System;
+using System.ComponentModel;
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -41,6 +44,39 @@ namespace LoaderTests
                 Assert.Equal("COM1", key.GetValue("port"));
                 Assert.Equal("COM1", TestLoader.Field<ComboBox>(form, "comboBox_Port").SelectedItem);
             }
+        }
+
+        [Fact]
+        public void ChosenUpgradeFileIsShownAndSaved()
+        {
+            string folder = TestLoader.NewFolder() + Path.DirectorySeparatorChar;
+            using (Form form = TestLoader.ShowForm())
+            {
+                OpenFileDialog dialog = TestLoader.Field<OpenFileDialog>(form, "openFileDialog_UpgradeFile");
+                dialog.FileName = folder + "chosen.bin";
+                TestLoader.Call(dialog, "OnFileOk", new CancelEventArgs());
+                Assert.Equal("chosen.bin", TestLoader.Field<Label>(form, "label_upgradeFile").Text);
+            }
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SubKeyUpgradeFile))
+            {
+                Assert.Equal(folder, key.GetValue("path"));
+                Assert.Equal("chosen.bin", key.GetValue("name"));
+            }
+        }
+
+        [Fact]
+        public void ChosenPortIsSaved()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SubKeyUpgradeFile))
+                key.SetValue("port", "COM1");
+            using (Form form = TestLoader.ShowForm())
+            {
+                ComboBox ports = TestLoader.Field<ComboBox>(form, "comboBox_Port");
+                ports.SelectedItem = "COM2";
+                TestLoader.Call(ports, "OnSelectionChangeCommitted", EventArgs.Empty);
+            }
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SubKeyUpgradeFile))
+                Assert.Equal("COM2", key.GetValue("port"));
         }
     }
 }
