@@ -147,7 +147,7 @@
             // 
             // openFileDialog_UpgradeFile
             // 
-            this.openFileDialog_UpgradeFile.Filter = "\"Fichiers bin (*.bin)|*.bin|Tous les fichiers (*.*)|*.*\"";
+            this.openFileDialog_UpgradeFile.Filter = "Fichiers bin (*.bin)|*.bin|Tous les fichiers (*.*)|*.*";
             this.openFileDialog_UpgradeFile.FileOk += new System.ComponentModel.CancelEventHandler(this.openFileDialog_UpgradeFile_FileOk);
             // 
             // backgroundWorker_BDUpgrade

@@ -172,8 +172,10 @@ namespace SPARKPCSoftLoader
 
             progressUpgradeStates = UpgradeStatesEnum.None;
 
-            // Select the port
-            serialPort_com.PortName = (string)comboBox_Port.SelectedItem;
+            // Select the port. With none selected, the port keeps its name, which UpdatePortList
+            // has already taken as the remembered port.
+            if (comboBox_Port.SelectedItem != null)
+                serialPort_com.PortName = (string)comboBox_Port.SelectedItem;
             // CRLF matches the line endings that DataReceived splits the bootloader text on.
             serialPort_com.NewLine = "\r\n";
             commands.Initialize();
@@ -766,6 +768,8 @@ namespace SPARKPCSoftLoader
                         {
                             serialPort_com.Close();
                         }
+                        timer_upgradeProgress.Enabled = false;
+                        progressBar_upgrade.Visible = false;
                     }
                     else
                     {
@@ -889,6 +893,8 @@ namespace SPARKPCSoftLoader
                     {
                         serialPort_com.Close();
                     }
+                    timer_upgradeProgress.Enabled = false;
+                    progressBar_upgrade.Visible = false;
                 }
                 EnableGUI(true);
             }
@@ -955,7 +961,7 @@ namespace SPARKPCSoftLoader
                     if (log != null)
                         log.WriteLine(DateTime.Now.ToLongTimeString() + ": " + errorMessage);
                     System.Windows.Forms.MessageBox.Show(errorMessage, "ProMark 700 Loader error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                    EnableGUI(true);
+                    this.Invoke(new Action<bool>(EnableGUI), true);
                     myBDUpgrade.BdUpgradeErrorCode = -100;
                     mySparkUpgrade.WaitReboot = false;
                     return;

@@ -99,8 +99,8 @@ namespace SPARKCommand
         }
 
         /// <summary>
-        /// Drains what the port holds into answer after a fixed pause. It returns true whenever the
-        /// port is open, because the finally block always marks the command Received.
+        /// Drains what the port holds into answer after a fixed pause. It returns true and marks the
+        /// command Received whenever the port is open, unless the read failed and left it in Error.
         /// </summary>
         public bool ReadAnswer(SerialPort stream)
         {
@@ -124,8 +124,11 @@ namespace SPARKCommand
                 }
                 finally
                 {
-                    complete = true;
-                    commandStatus = CommandStatusEnum.Received;
+                    if (commandStatus != CommandStatusEnum.Error)
+                    {
+                        complete = true;
+                        commandStatus = CommandStatusEnum.Received;
+                    }
                 }
 
                 return complete;
@@ -144,9 +147,9 @@ namespace SPARKCommand
                 return false;
             if (!GetAnswer())
                 return false;
-            // Indexes into the fixed 255-byte buffer. A short answer cannot throw here, but it is
-            // compared against leftover bytes.
-            if ( Answer[6] != (byte)'P' || Answer[7] != (byte)'r' || Answer[8] != (byte)'o' || Answer[9] != (byte)'M'
+            // Indexes into the fixed 255-byte buffer. An answer too short to reach offset 15 fails,
+            // so leftover bytes of an earlier answer are never compared.
+            if ( answerLength < 16 || Answer[6] != (byte)'P' || Answer[7] != (byte)'r' || Answer[8] != (byte)'o' || Answer[9] != (byte)'M'
                 || Answer[10] != (byte)'a' || Answer[11] != (byte)'r' || Answer[12] != (byte)'k' || Answer[13] != (byte)'7'
                 || Answer[14] != (byte)'0' || Answer[15] != (byte)'0' )
                 return false;
@@ -211,12 +214,13 @@ namespace SPARKCommand
             if (!GetAnswer())
                 return CommandResultsEnum.NoAnswer;
 
-            // Decodes the whole 255-byte buffer, not just answerLength bytes. Leftover bytes can
-            // therefore end up in the last token.
-            string parseString = System.Text.Encoding.UTF8.GetString(answer);
+            // Decodes only the answerLength bytes of this answer, so no leftover bytes of an
+            // earlier answer end up in a token.
+            string parseString = System.Text.Encoding.UTF8.GetString(answer, 0, (int)answerLength);
             char[] delimiters = new char[] { ';', ',' };
             string[] parsedAnswer = parseString.Split(delimiters);
             int etap = 0;
+            versionMSLFW = "";
             // The token after "VERSION" is the version, and the one after that is appended in
             // brackets, e.g. "1.2" and "B3" give "1.2 (B3)".
             foreach (string token in parsedAnswer)
@@ -236,9 +240,9 @@ namespace SPARKCommand
                             break;
                         }
             }
-            // An empty version is returned as SendFailed, just like a write failure.
+            // An answer without a version is a bad answer.
             if (versionMSLFW.Length == 0)
-                return CommandResultsEnum.SendFailed;
+                return CommandResultsEnum.BadAnswer;
 
             if (!SendBDBREAKRET(serialPort))
                 return CommandResultsEnum.SendFailed;
@@ -246,10 +250,11 @@ namespace SPARKCommand
             if (!GetAnswer())
                 return CommandResultsEnum.NoAnswer;
 
-            parseString = System.Text.Encoding.UTF8.GetString(answer);
+            parseString = System.Text.Encoding.UTF8.GetString(answer, 0, (int)answerLength);
             parsedAnswer = parseString.Split(delimiters);
 
             etap = 0;
+            versionBDFW = "";
             string bootVersion = "";
             string core_ver = "";
 
@@ -303,7 +308,7 @@ namespace SPARKCommand
 
             // An empty result means none of the paths completed.
             if (versionBDFW.Length == 0)
-                return CommandResultsEnum.SendFailed;
+                return CommandResultsEnum.BadAnswer;
 
             return CommandResultsEnum.OK;
         }

@@ -21,7 +21,12 @@ namespace System.IO.Ports
         public string PortName
         {
             get { return portName; }
-            set { portName = value; }
+            set
+            {
+                if (value == null)
+                    throw new ArgumentNullException("PortName");
+                portName = value;
+            }
         }
 
         private int baudRate = 9600;

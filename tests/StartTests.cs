@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.IO.Ports;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using SPARKPCSoftLoader;
 using Xunit;
 
 namespace LoaderTests
@@ -77,6 +80,30 @@ namespace LoaderTests
             }
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SubKeyUpgradeFile))
                 Assert.Equal("COM2", key.GetValue("port"));
+        }
+
+        [Fact]
+        public void StartWithNoPortSelectedUsesTheRememberedPort()
+        {
+            TestLoader.SetReceiver();
+            string file = TestLoader.UpgradeFile("BD=bd.bin,5.3", "bd.bin", "board");
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SubKeyUpgradeFile))
+            {
+                key.SetValue("path", Path.GetDirectoryName(file) + Path.DirectorySeparatorChar);
+                key.SetValue("name", Path.GetFileName(file));
+            }
+            using (MainForm form = TestLoader.ShowForm())
+            {
+                TestLoader.Field<SerialPort>(form, "serialPort_com").PortName = "COM1";
+                TestLoader.Field<ComboBox>(form, "comboBox_Port").SelectedIndex = -1;
+
+                List<string> boxes = TestLoader.AnswerMessageBoxes(DialogResult.No,
+                    () => TestLoader.Call(form, "buttonStart_Click", null, EventArgs.Empty));
+
+                Assert.Equal(new[] { "ProMark 700 Loader" }, boxes);
+                Assert.Equal("Upgrade canceled by the user.", TestLoader.Field<Label>(form, "label_upgradeState").Text);
+                Assert.True(TestLoader.Field<Button>(form, "button_start").Enabled);
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -49,6 +50,30 @@ namespace LoaderTests
                 Thread.Sleep(10);
             }
             return done();
+        }
+
+        /// <summary>
+        /// Runs run, answering each message box that it shows with answer, and gives the boxes'
+        /// captions.
+        /// </summary>
+        public static List<string> AnswerMessageBoxes(DialogResult answer, Action run)
+        {
+            List<string> captions = new List<string>();
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+            {
+                timer.Interval = 100;
+                timer.Tick += delegate
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+                    {
+                        captions.Add(box.Text);
+                        box.DialogResult = answer;
+                    }
+                };
+                timer.Start();
+                run();
+            }
+            return captions;
         }
 
         /// <summary>
