@@ -78,7 +78,7 @@ namespace SPARKPCSoftLoader
         bool rescueMode = false;
         int counterBootloader = 0;
         int counterEndUpgrade = 0;
-        int counterEndUpgradeDiplay = 0;
+        int counterEndUpgradeDisplay = 0;
         TextWriter log = null;
         bool endUpgradeStatusError = false;
         string checkCOMPortExceptionString = "";
@@ -618,7 +618,7 @@ namespace SPARKPCSoftLoader
                 // timer_waitEnd ticks every 1000 ms, so 1500 ticks give the BD-only upgrade about
                 // 25 minutes before the timeout branch.
                 counterEndUpgrade = 1500;
-                counterEndUpgradeDiplay = 0;
+                counterEndUpgradeDisplay = 0;
                 progressBar_upgrade.Visible = true;
                 // Each run starts the bar at 1. The tick handler never sets it back to 0.
                 progressBar_upgrade.Value = 1;
@@ -824,7 +824,7 @@ namespace SPARKPCSoftLoader
                         // 1800 ticks are about 30 minutes, which also covers the 60 s MSL reboot
                         // wait inside the BD worker.
                         counterEndUpgrade = 1800;
-                        counterEndUpgradeDiplay = 0;
+                        counterEndUpgradeDisplay = 0;
                         // BD progress continues from the 12 MSL steps towards 80.
                         timer_upgradeProgress.Interval = timerIntervalBD_MSLBD;
                         progressUpgradeStates = UpgradeStatesEnum.BD;
@@ -850,20 +850,20 @@ namespace SPARKPCSoftLoader
                         string upgradeType = "GNSS board";
                         if (mySparkUpgrade.IsMSLUpgrade)
                             upgradeType = "MSL";
-                        if (counterEndUpgradeDiplay == 0)
+                        if (counterEndUpgradeDisplay == 0)
                         {
                             label_upgradeState.Text = upgradeType + " upgrade is ongoing.  ";
-                            counterEndUpgradeDiplay = 1;
+                            counterEndUpgradeDisplay = 1;
                         }
-                        else if (counterEndUpgradeDiplay == 1)
+                        else if (counterEndUpgradeDisplay == 1)
                         {
                             label_upgradeState.Text = upgradeType + " upgrade is ongoing.. ";
-                            counterEndUpgradeDiplay = 2;
+                            counterEndUpgradeDisplay = 2;
                         }
-                        else if (counterEndUpgradeDiplay == 2)
+                        else if (counterEndUpgradeDisplay == 2)
                         {
                             label_upgradeState.Text = upgradeType + " upgrade is ongoing...";
-                            counterEndUpgradeDiplay = 0;
+                            counterEndUpgradeDisplay = 0;
                         }
                     }
                 }
@@ -1374,7 +1374,7 @@ namespace SPARKPCSoftLoader
                     timer_waitEnd.Enabled = true;
                     // Gives the MSL flashing phase 300 ticks of timer_waitEnd, about 5 minutes.
                     counterEndUpgrade = 300;
-                    counterEndUpgradeDiplay = 0;
+                    counterEndUpgradeDisplay = 0;
                     progressBar_upgrade.Visible = true;
                     progressBar_upgrade.Value = 1;
                     // For MSL + BD, the first 12 steps are sampled every 10 s. For MSL only, the
