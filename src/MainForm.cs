@@ -693,7 +693,7 @@ namespace SPARKPCSoftLoader
 
         private void upgradeFile_button_Click(object sender, EventArgs e)
         {
-            System.Windows.Forms.DialogResult dr = openFileDialog_UpgradeFile.ShowDialog();
+            openFileDialog_UpgradeFile.ShowDialog();
         }
 
         private void timer_powerButtonPressed_Tick(object sender, EventArgs e)
