@@ -1233,7 +1233,7 @@ namespace SPARKPCSoftLoader
                         {
                             // Same scaling with 12 elements, e.g. 12 * 200 / 400 = 6. MSL + BD
                             // upgrades keep only the first 12 steps of the bar for the MSL part.
-                            int value = progressBar_upgrade.Value = progressBarElementsMSL_MSLBD * myMSLUpgrade.LineCount / myMSLUpgrade.TotalLineCount;
+                            int value = progressBarElementsMSL_MSLBD * myMSLUpgrade.LineCount / myMSLUpgrade.TotalLineCount;
                             if (value == 0)
                                 progressBar_upgrade.Value = 1;
                             else
